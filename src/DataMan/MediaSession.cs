@@ -233,4 +233,27 @@ namespace DataMan
             get { return Header.MediaHeader.MediaID; }
         }
     }
+
+    public class VideoStream : MediaStream
+    {
+        public VideoStream(CS_HEADER header)
+        {
+            Header = header;
+        }
+
+        public UInt16 FrameWidth
+        {
+            get { return Header.MediaHeader.Width; }
+        }
+
+        public UInt16 FrameHeight
+        {
+            get { return Header.MediaHeader.Height; }
+        }
+
+        public CODEC_TYPE VideoFormat
+        {
+            get { return Header.MediaHeader.CodecType; }
+        }
+    }
 }

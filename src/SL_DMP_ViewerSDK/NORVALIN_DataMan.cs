@@ -174,7 +174,7 @@ namespace DataMan
         public List<CS_Unit> GetAllDevices()
         {
             var deviceList = GetAllUnits();
-            return deviceList.Where(unit => unit.Type == (uint)DeviceType.DID_DVR).ToList();
+            return deviceList.Where(unit => unit.Type == (uint)UNIT_TYPE.DEVICE).ToList();
         }
 
         //
@@ -185,7 +185,7 @@ namespace DataMan
             var cameralList = new List<CS_Unit>();
             var deviceList = GetAllUnits();
 
-            cameralList = deviceList.Where(unit => unit.Type == (uint)DeviceType.DID_Camera).ToList();
+            cameralList = deviceList.Where(unit => unit.Type == (uint)UNIT_TYPE.CAMERA).ToList();
 
             return cameralList;
         }
@@ -306,7 +306,7 @@ namespace DataMan
         {
             foreach (var v in MediaGateways)
             {
-                v.RequestXml(REQ_TYPE.REQ_TYPE_UNIT_CONFIG, SUB_REQ_TYPE.SUB_REQ_REQ_OBJECT_LIST, seq);
+                v.RequestXml(REQ_TYPE.GET_OBJECT, SUB_REQ_TYPE.ALL_OBJECT, seq);
             }
         }
 
@@ -325,7 +325,7 @@ namespace DataMan
             if (v == null) return 0;
 
 
-            if (streamType == (ushort)MediaCommandStreamType.MEDIA_COMMAND_LIVE)
+            if (streamType == (ushort)STREAM_TYPE.LIVE)
             {
                 if (tile.CameraUID == cameraUID) return -2;
                 if (tile.CameraUID != 0)
@@ -369,7 +369,7 @@ namespace DataMan
                             )
                 });
 
-                v.RequestXml(REQ_TYPE.REQ_TYPE_OPEN_MEDIA, 0, xml, seq);
+                v.RequestXml(REQ_TYPE.MEDIA_OPEN, 0, xml, seq);
 
                 tile.CameraUID = cameraUID;
                 tile.VideoUID = camera.VideoUID;
@@ -425,7 +425,7 @@ namespace DataMan
                             new XElement("MulticastPort", 0))
                 });
 
-            v.RequestXml(REQ_TYPE.REQ_TYPE_CLOSE_MEDIA, 0, xml, seq);
+            v.RequestXml(REQ_TYPE.MEDIA_CLOSE, 0, xml, seq);
             tile.Reset();
 
             return -1;
@@ -464,7 +464,7 @@ namespace DataMan
                                 new XElement("Second", (int)timeStart.Second),
                                 new XElement("Dst", (int)timeStart.DST)))
                     });
-            v.RequestXml(REQ_TYPE.REQ_TYPE_MEDIA_CONTROL, 0, xml, seq);
+            v.RequestXml(REQ_TYPE.MEDIA_CONTROL, 0, xml, seq);
         }
     }
 

@@ -1,5 +1,14 @@
 namespace DataMan
 {
+    public enum REQ_TYPE : ushort
+    {
+        LOG_IN = 0x01,
+        GET_OBJECT = 0x02,
+        MEDIA_OPEN = 0x03,
+        MEDIA_CLOSE = 0x04,
+        MEDIA_CONTROL = 0x05,
+    }
+
     public enum SUB_REQ_TYPE : ushort
     {
         NONE = 0,

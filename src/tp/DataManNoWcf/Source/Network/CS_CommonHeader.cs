@@ -222,6 +222,30 @@ namespace DataMan
     }
 
     /// <summary>
+    ///  CS_SystemTime
+    /// </summary>
+    public class CS_SystemTime
+    {
+        public Int16 Year;
+        public byte Month;
+        public byte Day;
+        public byte Hour;
+        public byte Minute;
+        public byte Second;
+        public byte DST;
+    }
+
+    /// <summary>
+    ///  CS_MediaRequest
+    /// </summary>
+    public class CS_MediaRequest
+    {
+        public uint CamUID;
+        public uint VideoUID;
+        public uint MediaID;
+    }
+
+    /// <summary>
     /// The CS_MEDIA_HEADER class is for media header structure
     /// </summary>
     public class CS_MEDIA_HEADER

@@ -1,0 +1,7 @@
+namespace DataMan
+{
+    public enum CODEC_TYPE : uint
+    {
+        NONE = 0,
+    }
+}

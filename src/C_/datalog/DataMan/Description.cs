@@ -1,0 +1,12 @@
+namespace DataMan
+{
+    public enum Description
+    {
+        Default = 0,
+        Exception,
+        ConnectionNotEstablished,
+        SocketFull,
+        GracefulShutdown,
+        InvalidPacket
+    }
+}

@@ -1,0 +1,7 @@
+namespace DataMan
+{
+    public enum FRAME_TYPE : ushort
+    {
+        NONE = 0,
+    }
+}

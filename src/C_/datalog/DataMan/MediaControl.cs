@@ -1,0 +1,8 @@
+namespace DataMan
+{
+    public enum MEDIA_CONTROL
+    {
+        PLAY = 0x01,
+        PAUSE = 0x02,
+    }
+}

@@ -1,0 +1,7 @@
+namespace DataMan
+{
+    public enum PTZ_ACTION : uint
+    {
+        NONE = 0,
+    }
+}

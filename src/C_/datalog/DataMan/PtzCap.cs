@@ -1,0 +1,7 @@
+namespace DataMan
+{
+    public enum CS_PTZ_CAP : uint
+    {
+        NONE = 0,
+    }
+}

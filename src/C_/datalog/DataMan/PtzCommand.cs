@@ -1,0 +1,7 @@
+namespace DataMan
+{
+    public enum PTZ_COMMAND : uint
+    {
+        NONE = 0,
+    }
+}
