@@ -5,7 +5,7 @@ namespace DataMan.Network
     public class StateObject
     {
         private Object packet;
-        private DeviceEventArgs eventArgs;
+        private DeviceEventArgs eventArgs = new DeviceEventArgs();
         private Object data;
 
         public Object Packet

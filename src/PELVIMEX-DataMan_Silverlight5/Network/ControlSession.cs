@@ -122,7 +122,15 @@ namespace DataMan
 
         public void Disconnect()
         {
+            if (this.socketConnection == null)
+                return;
 
+            if (this.socketConnection.IsConnection)
+            {
+                this.socketConnection.Disconnect();
+            }
+
+            this.socketConnection.CloseWorker();
         }
 
         public void CloseWorker()

@@ -61,6 +61,8 @@ namespace DataMan.Network
                     {
                         throw new Exception();
                     }
+
+                    OnConnect(socket, se);
                 }
             }
             catch (SocketException exp)
@@ -172,7 +174,8 @@ namespace DataMan.Network
                 SocketAsyncEventArgs se = new SocketAsyncEventArgs();
                 se.Completed += new EventHandler<SocketAsyncEventArgs>(OnReceive);
                 se.SetBuffer(buf, 0, size);
-                socket.ReceiveAsync(se);
+                if (!socket.ReceiveAsync(se))
+                    OnReceive(socket, se);
             }
             catch (Exception exp)
             {
