@@ -369,11 +369,11 @@ namespace DataMan
                             )
                 });
 
-                v.RequestXml(REQ_TYPE.MEDIA_OPEN, 0, xml, seq);
-
                 tile.CameraUID = cameraUID;
                 tile.VideoUID = camera.VideoUID;
                 tile.MediaID = 0;
+
+                v.RequestXml(REQ_TYPE.MEDIA_OPEN, 0, xml, seq);
 
                 return -1;
             }
