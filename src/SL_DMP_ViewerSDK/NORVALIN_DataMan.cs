@@ -119,8 +119,8 @@ namespace DataMan
                 case ResponseCode.MediaOpen_OK:
                 case ResponseCode.MediaOpen_Failed:
                     var item = e.Data as MediaItem;
-                    if (item == null) return;
-                    tile.MediaID = item.MediaID;
+                    if (item == null) tile.Reset();
+                    else tile.MediaID = item.MediaID;
                     mResponseSink(e);
                     break;
                 default:

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -70,6 +72,35 @@ namespace DataMan.Tests
                 Assert.Equal(-1, client.Open(102));
                 Assert.Equal(101u, ((MediaItem)client.Expect(ResponseCode.MediaClose_OK).Data).CameraUID);
                 Assert.Equal(102u, ((MediaItem)client.Expect(ResponseCode.MediaOpen_OK).Data).CameraUID);
+            }
+        }
+
+        [Fact]
+        public void RefusedMediaCloseAndOpenAreReported()
+        {
+            using (GatewayClient client = new GatewayClient())
+            using (ScriptedGateway gateway = new ScriptedGateway())
+            {
+                gateway.LogIn(client.DM);
+                client.DM.RequestObjectList(Seq.Increment());
+                gateway.Answer(REQ_TYPE.GET_OBJECT, 0, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "units.xml")));
+                client.Expect(ResponseCode.ObjectList_OK);
+
+                Assert.Equal(-1, client.Open(101));
+                gateway.Answer(REQ_TYPE.MEDIA_OPEN, 0, "<MediaRequest><CamUID>101</CamUID><VideoUID>1101</VideoUID><MediaID>5</MediaID></MediaRequest>");
+                client.Expect(ResponseCode.MediaOpen_OK);
+
+                // a refusal whose body has no MediaRequest
+                Assert.Equal(-1, client.DM.RequestMediaClose(Seq.Increment()));
+                gateway.Answer(REQ_TYPE.MEDIA_CLOSE, 1, "<Error/>");
+                client.Expect(ResponseCode.MediaClose_Failed);
+
+                // a refusal drops the control session: log in again
+                gateway.LogIn(client.DM);
+                Assert.Equal(-1, client.Open(101));
+                gateway.Answer(REQ_TYPE.MEDIA_OPEN, 1, "<Error/>");
+                client.Expect(ResponseCode.MediaOpen_Failed);
+                Assert.Equal(-1, client.Open(101));
             }
         }
 

@@ -74,11 +74,21 @@ namespace DataMan.Tests
 
             byte[] xml = Encoding.UTF8.GetBytes("<VAM/>");
             byte[] extended = BitConverter.GetBytes(xml.Length).Concat(xml).Concat(frame).ToArray();
-            byte[] withXml = Packet(header, MediaBody(1, extended));
+            byte[] withXml = Packet(header, MediaBody(0x00A5, extended));
             read = new CS_HEADER(withXml, withXml.Length);
             Assert.Equal(1, read.MediaHeader.XmlExtPktLen);
             Assert.Equal(frame, read.GetBody());
             Assert.Equal(extended, read.GetBody(true));
+
+            // the bit fields of BitSplit: Bits, ATCEnable and XmlExtPktLen each keep to their own bits
+            CS_MEDIA_HEADER mediaHeader = read.MediaHeader;
+            Assert.Equal(new[] { 0x0A, 1 }, new[] { (int)mediaHeader.Bits, (int)mediaHeader.ATCEnable });
+            mediaHeader.ATCEnable = 2;
+            Assert.Equal(0x00A9, mediaHeader.BitSplit);
+
+            MEDIA_VIDEO_HEADER videoHeader = new MEDIA_VIDEO_HEADER() { frame_type_frame_rate = 0xF9 };
+            videoHeader.frame_type = 2;
+            Assert.Equal(0xFA, videoHeader.frame_type_frame_rate);
         }
 
         [Fact]

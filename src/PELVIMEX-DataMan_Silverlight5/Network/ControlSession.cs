@@ -670,13 +670,13 @@ namespace DataMan
         {
             XDocument body = BytesToXDoc(header.GetBody(false));
 
-            var reqList = from item in body.Elements("MediaRequest")
+            var reqList = (from item in body.Elements("MediaRequest")
                           select new CS_MediaRequest()
                           {
                               CamUID = (UInt32)item.Element("CamUID"),
                               VideoUID = (UInt32)item.Element("VideoUID"),
                               MediaID = (UInt32)item.Element("MediaID")
-                          };
+                          }).DefaultIfEmpty(new CS_MediaRequest());
 
             MediaItem mediaItem = new MediaItem()
             {

@@ -47,7 +47,7 @@ namespace DataMan
                 value &= 0x07;
 
                 if (value != 0x00)
-                    frame_type_frame_rate |= value;
+                    frame_type_frame_rate = (byte)((frame_type_frame_rate & 0xf8) | value);
                 else
                     frame_type_frame_rate &= 0xf8;
             }
@@ -283,8 +283,8 @@ namespace DataMan
         }
         public UInt16 ATCEnable
         {
-            get { return (UInt16)((BitSplit & 0x00f00000) >> 2);}
-            set { BitSplit = (UInt16)((BitSplit & 0xff0f) | ((value & 0x0f) << 2)); }
+            get { return (UInt16)((BitSplit & 0x000c) >> 2);}
+            set { BitSplit = (UInt16)((BitSplit & 0xfff3) | ((value & 0x03) << 2)); }
         }
         public UInt16 XmlExtPktLen
         {

@@ -105,7 +105,8 @@ namespace DataMan.Network
             FireDisconnectEvent(c);
 
             this.worker.RequestStop();
-            this.thread.Join();
+            if (Thread.CurrentThread != this.thread)
+                this.thread.Join();
         }
 
         public override void Disconnect(Description description)
@@ -119,7 +120,8 @@ namespace DataMan.Network
             FireDisconnectEvent(c);
 
             this.worker.RequestStop();
-            this.thread.Join();
+            if (Thread.CurrentThread != this.thread)
+                this.thread.Join();
         }
 
         public override void CloseWorker()
@@ -128,7 +130,8 @@ namespace DataMan.Network
                 socket.Close();
 
             this.worker.RequestStop();
-            this.thread.Join();
+            if (Thread.CurrentThread != this.thread)
+                this.thread.Join();
         }
 
         public override void BeginSend(byte[] bytes)
@@ -175,7 +178,7 @@ namespace DataMan.Network
                 se.Completed += new EventHandler<SocketAsyncEventArgs>(OnReceive);
                 se.SetBuffer(buf, 0, size);
                 if (!socket.ReceiveAsync(se))
-                    OnReceive(socket, se);
+                    ThreadPool.QueueUserWorkItem(delegate { OnReceive(socket, se); });
             }
             catch (Exception exp)
             {
