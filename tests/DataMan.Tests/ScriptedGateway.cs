@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -43,7 +42,7 @@ namespace DataMan.Tests
             Send(request, Encoding.UTF8.GetBytes(xml));
         }
 
-        public void Send(CS_HEADER header, byte[] body)
+        private void Send(CS_HEADER header, byte[] body)
         {
             header.Delimeter = new byte[] { 0x54, 0x53, 0x4D, 0x00 };
             header.BodySize = body.Length;
