@@ -106,7 +106,7 @@ namespace DataMan
                 new XElement("LoginXml",
                 new XElement("ID", ""),
                 new XElement("Password", ""),
-                new XElement("SessionType", 1), //@ref SessionInfo.TYPE
+                new XElement("SessionType", (UInt16)SESSION_TYPE.CONTROL), //@ref SessionInfo.TYPE
                 new XElement("ParentSessID", 0)));//@ref SessionInfo.ID
 
             CS_HEADER header = new CS_HEADER()

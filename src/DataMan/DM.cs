@@ -401,7 +401,7 @@ namespace DataMan
                             new XElement("CamUID", tile.CameraUID),
                             new XElement("VideoUID", tile.VideoUID),
                             new XElement("MediaID", tile.MediaID),
-                            new XElement("StreamType", (ushort)2),
+                            new XElement("StreamType", (ushort)STREAM_TYPE.LIVE),
                             new XElement("TIME_START",
                                 new XElement("Year", 0),
                                 new XElement("Month", 0),

@@ -169,7 +169,7 @@ namespace DataMan
                 case ResponseCode.ObjectList_OK:
 
                     List<CS_Unit> list = e.Data as List<CS_Unit>;
-                    CS_Unit unit = list.FirstOrDefault((CS_Unit t) => { return t.Type == 7; });
+                    CS_Unit unit = list.FirstOrDefault((CS_Unit t) => { return t.Type == (uint)UNIT_TYPE.DEVICE; });
                     if (unit != null)
                     {
                         this.UID = (Int32)unit.ParentUID;
