@@ -111,8 +111,8 @@ namespace DataMan
 
             CS_HEADER header = new CS_HEADER()
             {
-                SessID = (uint)0,
-                SeqID = (uint)0,
+                SessID = 0,
+                SeqID = 0,
                 Command = REQ_TYPE.LOG_IN,
                 SubCommand = SUB_REQ_TYPE.NONE
             };
@@ -152,7 +152,7 @@ namespace DataMan
                             header = new CS_HEADER()
                             {
                                 SessID = base.SessionID,
-                                SeqID = (UInt32)seq,
+                                SeqID = seq,
                                 Command = REQ_TYPE.GET_OBJECT,
                                 SubCommand = SUB_REQ_TYPE.ALL_OBJECT
                             };
@@ -167,7 +167,7 @@ namespace DataMan
                             header = new CS_HEADER()
                             {
                                 SessID = base.SessionID,
-                                SeqID = (UInt32)seq,
+                                SeqID = seq,
                                 Command = REQ_TYPE.GET_OBJECT,
                                 SubCommand = SUB_REQ_TYPE.DEVICE
                             };
@@ -188,7 +188,7 @@ namespace DataMan
                     header = new CS_HEADER()
                     {
                         SessID = SessionID,
-                        SeqID = (UInt32)seq,
+                        SeqID = seq,
                         Command = REQ_TYPE.MEDIA_OPEN,       //MEDIA_INFO_OPEN
                         SubCommand = SUB_REQ_TYPE.NONE
                     };
@@ -199,7 +199,7 @@ namespace DataMan
                     header = new CS_HEADER()
                     {
                         SessID = 0,
-                        SeqID = (UInt32)seq,
+                        SeqID = seq,
                         Command = REQ_TYPE.MEDIA_CLOSE,       //MEDIA_INFO_CLOSE
                         SubCommand = SUB_REQ_TYPE.NONE
                     };
@@ -210,7 +210,7 @@ namespace DataMan
                     header = new CS_HEADER()
                     {
                         SessID = SessionID,
-                        SeqID = (UInt32)seq,
+                        SeqID = seq,
                         Command = REQ_TYPE.MEDIA_CONTROL,       //MEDIA_CONTROL
                         SubCommand = SUB_REQ_TYPE.NONE
                     };
@@ -647,9 +647,9 @@ namespace DataMan
                 // MediaItem생성하여 상위로 올림.
                 MediaItem mediaItem = new MediaItem()
                 {
-                    CameraUID = (UInt32)reqList.First().CamUID,
-                    VideoUID = (UInt32)reqList.First().VideoUID,
-                    MediaID = (UInt32)reqList.First().MediaID,
+                    CameraUID = reqList.First().CamUID,
+                    VideoUID = reqList.First().VideoUID,
+                    MediaID = reqList.First().MediaID,
                 };
 
                 if (this.deviceResponse != null)
@@ -680,9 +680,9 @@ namespace DataMan
 
             MediaItem mediaItem = new MediaItem()
             {
-                CameraUID = (UInt32)reqList.First().CamUID,
-                VideoUID = (UInt32)reqList.First().VideoUID,
-                MediaID = (UInt32)reqList.First().MediaID,
+                CameraUID = reqList.First().CamUID,
+                VideoUID = reqList.First().VideoUID,
+                MediaID = reqList.First().MediaID,
             };
 
             if (header.ResCode != 0)

@@ -453,16 +453,16 @@ namespace DataMan
                             new XElement("VideoUID", tile.VideoUID),
                             new XElement("MediaID", tile.MediaID),
                             new XElement("Control", (int)control),
-                            new XElement("Speed", (int)speed),
-                            new XElement("TrackID", (int)trackID),
+                            new XElement("Speed", speed),
+                            new XElement("TrackID", trackID),
                             new XElement("TIME_START",
-                                new XElement("Year", (int)timeStart.Year),
-                                new XElement("Month", (int)timeStart.Month),
-                                new XElement("Day", (int)timeStart.Day),
-                                new XElement("Hour", (int)timeStart.Hour),
-                                new XElement("Minute", (int)timeStart.Minute),
-                                new XElement("Second", (int)timeStart.Second),
-                                new XElement("Dst", (int)timeStart.DST)))
+                                new XElement("Year", timeStart.Year),
+                                new XElement("Month", timeStart.Month),
+                                new XElement("Day", timeStart.Day),
+                                new XElement("Hour", timeStart.Hour),
+                                new XElement("Minute", timeStart.Minute),
+                                new XElement("Second", timeStart.Second),
+                                new XElement("Dst", timeStart.DST)))
                     });
             v.RequestXml(REQ_TYPE.MEDIA_CONTROL, 0, xml, seq);
         }

@@ -213,7 +213,7 @@ namespace DataMan
             header.Delimeter = new Byte[] { (Byte)'T', (Byte)'S', (Byte)'M', 0 };
             header.ResCode = 0;
             header.BodyType = CS_PACKET_TYPE.X_REQUEST;
-            header.BodySize = (Int32)body.Length;
+            header.BodySize = body.Length;
 
             Byte[] packet = new Byte[CS_HEADER.Size + body.Length];
 
