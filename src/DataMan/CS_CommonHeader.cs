@@ -39,8 +39,7 @@ namespace DataMan
         {
             get
             {
-                byte _byte = (byte)(0x07 & frame_type_frame_rate);
-                return _byte;
+                return (byte)(0x07 & frame_type_frame_rate);
             }
             set
             {
@@ -177,9 +176,9 @@ namespace DataMan
                 if (MediaHeader.XmlExtPktLen > 0 && !includeVAM)
                 {
                     int offset = Size + CS_MEDIA_HEADER.Size;
-                    int xmled_size = BitConverter.ToInt32(buf, offset);
-                    int size = BodySize - CS_MEDIA_HEADER.Size - 4 - xmled_size;
-                    int off = offset + 4 + xmled_size;
+                    int xmlExtSize = BitConverter.ToInt32(buf, offset);
+                    int size = BodySize - CS_MEDIA_HEADER.Size - 4 - xmlExtSize;
+                    int off = offset + 4 + xmlExtSize;
 
                     byte[] temp = new byte[size];
                     Buffer.BlockCopy(buf, off, temp, 0, size);
@@ -206,9 +205,8 @@ namespace DataMan
         public override string ToString()
         {
             string s = "";
-            System.Text.Encoding ascii = System.Text.Encoding.UTF8;
 
-            s += string.Format("Delimeter({0}) ", ascii.GetString(Delimeter, 0, 4));
+            s += string.Format("Delimeter({0}) ", System.Text.Encoding.UTF8.GetString(Delimeter, 0, 4));
             s += string.Format("SessID({0}) ", SessID);
             s += string.Format("SeqID({0}) ", SeqID);
             s += string.Format("Command({0}) ", Command);

@@ -17,23 +17,23 @@ namespace DataMan
         {
             add
             {
-                DeviceEventSink current, beta;
+                DeviceEventSink current, updated;
                 do
                 {
                     current = mEventSink;
-                    beta = (DeviceEventSink)Delegate.Combine(current, value);
+                    updated = (DeviceEventSink)Delegate.Combine(current, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref mEventSink, beta, current) != current);
+                while (System.Threading.Interlocked.CompareExchange(ref mEventSink, updated, current) != current);
             }
             remove
             {
-                DeviceEventSink current, beta;
+                DeviceEventSink current, updated;
                 do
                 {
                     current = mEventSink;
-                    beta = (DeviceEventSink)Delegate.Remove(current, value);
+                    updated = (DeviceEventSink)Delegate.Remove(current, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref mEventSink, beta, current) != current);
+                while (System.Threading.Interlocked.CompareExchange(ref mEventSink, updated, current) != current);
             }
         }
 
@@ -43,23 +43,23 @@ namespace DataMan
         {
             add
             {
-                DeviceEventSink current, beta;
+                DeviceEventSink current, updated;
                 do
                 {
                     current = mResponseSink;
-                    beta = (DeviceEventSink)Delegate.Combine(current, value);
+                    updated = (DeviceEventSink)Delegate.Combine(current, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref mResponseSink, beta, current) != current);
+                while (System.Threading.Interlocked.CompareExchange(ref mResponseSink, updated, current) != current);
             }
             remove
             {
-                DeviceEventSink current, beta;
+                DeviceEventSink current, updated;
                 do
                 {
                     current = mResponseSink;
-                    beta = (DeviceEventSink)Delegate.Remove(current, value);
+                    updated = (DeviceEventSink)Delegate.Remove(current, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref mResponseSink, beta, current) != current);
+                while (System.Threading.Interlocked.CompareExchange(ref mResponseSink, updated, current) != current);
             }
         }
 
@@ -85,7 +85,6 @@ namespace DataMan
             switch (e.EventCode)
             {
                 case EventCode.ObjectEvent:
-                    var list = e.Data as List<CS_Unit>;
                     mEventSink(e);
                     break;
                 case EventCode.VideoLossAlarm:
@@ -173,8 +172,7 @@ namespace DataMan
         //
         public List<CS_Unit> GetAllDevices()
         {
-            var deviceList = GetAllUnits();
-            return deviceList.Where(unit => unit.Type == (uint)UNIT_TYPE.DEVICE).ToList();
+            return GetAllUnits().Where(unit => unit.Type == (uint)UNIT_TYPE.DEVICE).ToList();
         }
 
         //
@@ -182,12 +180,7 @@ namespace DataMan
         //
         public List<CS_Unit> GetAllCameras()
         {
-            var cameralList = new List<CS_Unit>();
-            var deviceList = GetAllUnits();
-
-            cameralList = deviceList.Where(unit => unit.Type == (uint)UNIT_TYPE.CAMERA).ToList();
-
-            return cameralList;
+            return GetAllUnits().Where(unit => unit.Type == (uint)UNIT_TYPE.CAMERA).ToList();
         }
 
         //
@@ -231,9 +224,7 @@ namespace DataMan
         //
         public VideoStream GetNextVideoFrame()
         {
-            var videoStream = tile.GetNextVideoFrame();
-
-            return videoStream;
+            return tile.GetNextVideoFrame();
         }
 
 

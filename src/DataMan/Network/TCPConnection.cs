@@ -71,11 +71,11 @@ namespace DataMan.Network
                 if (socket != null)
                     socket.Close();
   
-                StateObject c2 = new StateObject();
-                c2.EventArgs.Seq = 0;
-                c2.EventArgs.ResponseCode = ResponseCode.Connect_Failed;
-                c2.EventArgs.Description = Description.Exception;
-                FireConnectEvent(c2);
+                so = new StateObject();
+                so.EventArgs.Seq = 0;
+                so.EventArgs.ResponseCode = ResponseCode.Connect_Failed;
+                so.EventArgs.Description = Description.Exception;
+                FireConnectEvent(so);
             }
             catch (Exception exp)
             {
