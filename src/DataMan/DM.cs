@@ -329,8 +329,6 @@ namespace DataMan
                 if (camera == null) return 0;
 
                 var xml = new XDocument(
-                    new object[] 
-                    { 
                         new XElement("MediaRequest",
                             new XElement("CamUID", camera.UID),
                             new XElement("VideoUID", 0),
@@ -358,7 +356,7 @@ namespace DataMan
                             new XElement("MulticastIP", 0),
                             new XElement("MulticastPort", 0)
                             )
-                });
+                );
 
                 tile.CameraUID = cameraUID;
                 tile.VideoUID = camera.VideoUID;
@@ -386,8 +384,6 @@ namespace DataMan
             if (v == null) return 0;
 
             var xml = new XDocument(
-                new object[] 
-                    { 
                         new XElement("MediaRequest",
                             new XElement("CamUID", tile.CameraUID),
                             new XElement("VideoUID", tile.VideoUID),
@@ -414,7 +410,7 @@ namespace DataMan
                             new XElement("Multicast", 0),
                             new XElement("MulticastIP", 0),
                             new XElement("MulticastPort", 0))
-                });
+                );
 
             v.RequestXml(REQ_TYPE.MEDIA_CLOSE, 0, xml, seq);
             tile.Reset();
@@ -437,8 +433,7 @@ namespace DataMan
             var v = GetMediaGatewayIncludingCamera(tile.CameraUID);
             if (v == null) return;
 
-            var xml = new XDocument(new object[] 
-                    { 
+            var xml = new XDocument(
                         new XElement("MediaControlXml",
                             new XElement("CamUID", tile.CameraUID),
                             new XElement("VideoUID", tile.VideoUID),
@@ -454,7 +449,7 @@ namespace DataMan
                                 new XElement("Minute", timeStart.Minute),
                                 new XElement("Second", timeStart.Second),
                                 new XElement("Dst", timeStart.DST)))
-                    });
+                    );
             v.RequestXml(REQ_TYPE.MEDIA_CONTROL, 0, xml, seq);
         }
     }

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DataMan.Tests
 {
-    // Each job of DM, driven through its public calls against the stand-in gateway.
+    // What DM does, driven through its public calls against the stand-in gateway.
     public class DMTests
     {
         [Fact]
