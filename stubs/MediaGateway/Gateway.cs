@@ -136,6 +136,10 @@ namespace MediaGatewayStub
                 {
                     return;
                 }
+                catch (InvalidOperationException)
+                {
+                    return;
+                }
 
                 lock (thisLock)
                 {
